@@ -157,7 +157,7 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation.Internal
             {
                 return string.Empty;
             }
-            return Encoding.GetEncoding(1252).GetString(buffer, start, count);
+            return Encoding.UTF8.GetString(buffer, start, count);
         }
 
         private void AnalyzeMessage()

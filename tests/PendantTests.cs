@@ -10,7 +10,7 @@ using Xunit;
 
 namespace TpuAutomation.Tests
 {
-    class HomeWindow : TpuWindowBase
+    class Übersicht : TpuWindowBase
     {
     }
 
@@ -67,11 +67,11 @@ namespace TpuAutomation.Tests
             TpuAutomationClient client = Connect();
             BlockingCollection<XmlDocument> received = new BlockingCollection<XmlDocument>();
             client.OnTpuScreenDumpXml += received.Add;
-            m_Pendant.Activate(new HomeWindow());
+            m_Pendant.Activate(new Übersicht());
 
             client.RequestScreenDumpXml();
 
-            Assert.Equal(typeof(HomeWindow).FullName, Next(received).DocumentElement.GetAttribute("Window"));
+            Assert.Equal(typeof(Übersicht).FullName, Next(received).DocumentElement.GetAttribute("Window"));
         }
 
         [Fact]
@@ -98,12 +98,13 @@ namespace TpuAutomation.Tests
                 client.OnPopupActivated += received.Add;
             }
 
-            m_Pendant.Activate(new HomeWindow());
+            m_Pendant.Activate(new Übersicht());
             m_Pendant.Show(new AlarmPopup());
 
             string[] names = { Next(received), Next(received), Next(received), Next(received) };
-            Assert.Equal(2, System.Array.FindAll(names, name => name == typeof(HomeWindow).FullName).Length);
-            Assert.Equal(2, System.Array.FindAll(names, name => name == typeof(AlarmPopup).FullName).Length);
+            System.Array.Sort(names, System.StringComparer.Ordinal);
+            string window = typeof(Übersicht).FullName, popup = typeof(AlarmPopup).FullName;
+            Assert.Equal(new[] { popup, popup, window, window }, names);
         }
 
         [Fact]
