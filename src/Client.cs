@@ -31,8 +31,8 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation
             {
                 IPHostEntry hostInfo = Dns.GetHostEntry(host);
 
-                // Use the 1st IP address listed in the host info
-                hostIPAddress = hostInfo.AddressList[0];
+                // Use the 1st IPv4 address listed in the host info, as the socket and the server are IPv4
+                hostIPAddress = Array.Find(hostInfo.AddressList, address => address.AddressFamily == AddressFamily.InterNetwork);
             }
 
             hostIPEndPoint = new IPEndPoint(hostIPAddress, 5518);

@@ -39,6 +39,7 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation.Internal
         protected List<byte> m_Queue;
 
         private AutoResetEvent m_eventData;
+        private bool m_bDisconnected;
 
         #endregion
 
@@ -99,6 +100,8 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation.Internal
                 }
                 else
                 {
+                    m_bDisconnected = true;
+                    m_Socket.Close();
                     if (OnDisconnected != null)
                         OnDisconnected(this);
                     return;
@@ -108,6 +111,8 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation.Internal
             {
                 DRAVEVIO.Robotics.Paint.Logging.Log.Exception(e);
 
+                m_bDisconnected = true;
+                m_Socket.Close();
                 if(OnDisconnected != null)
                     OnDisconnected(this);
                 return;
@@ -150,6 +155,10 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation.Internal
             {
                 position = -1;
             }
+            if (position >= len)
+            {
+                position = -1;
+            }
 
             count -= start;
 
@@ -162,11 +171,14 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation.Internal
 
         private void AnalyzeMessage()
         {    
-            while (true)
+            int intQueued = -1;
+            while (!m_bDisconnected || m_Queue.Count != intQueued)
             {
                 lock (m_Queue)
                 {
-                    if (m_Queue.Count >= 8)
+                    // A message waits for its handler, which is attached after the receive loop starts.
+                    intQueued = (null != OnEvent || null != OnEventRaw) ? m_Queue.Count : -1;
+                    if (m_Queue.Count >= 8 && intQueued != -1)
                     {
                         // Remove till first HEADER1.
                         {
@@ -223,12 +235,18 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation.Internal
                                         if(OnEvent!=null)
                                             OnEvent(function, plist.ToArray());
                                     }
-                                    catch { }
+                                    catch (Exception e)
+                                    {
+                                        Log.Exception(e);
+                                    }
                                 }
                                 else
                                 {
-                                    byte[] bdata = new byte[dataLength];
-                                    for (int n = position; n < dataLength; n++)
+                                    // The data lies between the function's STOP and SEPARATOR and its own.
+                                    position = Encoding.UTF8.GetByteCount(function) + 2;
+                                    int end = Math.Max(position, (int)dataLength - 2);
+                                    byte[] bdata = new byte[end - position];
+                                    for (int n = position; n < end; n++)
                                     {
                                         bdata[n - position] = data[n];
                                     }
@@ -238,7 +256,10 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation.Internal
                                         if(OnEventRaw!=null)
                                             OnEventRaw(function, bdata);
                                     }
-                                    catch { }
+                                    catch (Exception e)
+                                    {
+                                        Log.Exception(e);
+                                    }
                                 }
                             }
                         }
@@ -267,7 +288,7 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation.Internal
             m.WriteByte(STOP);
             m.WriteByte(SEPARATOR);
 
-            bData = m.GetBuffer();
+            bData = m.ToArray();
 
             lock (m_Socket)
             {
@@ -329,7 +350,7 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation.Internal
             m.WriteByte(STOP);
             m.WriteByte(SEPARATOR);
 
-            bData = m.GetBuffer();
+            bData = m.ToArray();
 
             lock (m_Socket)
             {

@@ -42,7 +42,7 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation
             MemoryStream m = new MemoryStream();
             sender.Save(m, ImageFormat.Png);
 
-            m_Server.Call("OnScreenDump", m.GetBuffer());
+            m_Server.Call("OnScreenDump", m.ToArray());
 
         }
 
@@ -85,8 +85,21 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation
         {
             DRAVEVIO.Robotics.Paint.Logging.Log.Msg(DRAVEVIO.Robotics.Paint.Logging.Log.Severity.TRACE, this.GetType().ToString() + "::m_Server_NewServerConnection(...)");
 
-            m_lstServerConnections.Add(connection);
+            lock (m_lstServerConnections)
+            {
+                m_lstServerConnections.Add(connection);
+            }
             connection.OnEvent += new EventHandler(connection_OnEvent);
+            connection.OnDisconnected += new Handler<Internal.CommunicationBase>(connection_OnDisconnected);
+        }
+
+        void connection_OnDisconnected(Internal.CommunicationBase sender)
+        {
+            sender.OnDisconnected -= new Handler<Internal.CommunicationBase>(connection_OnDisconnected);
+            lock (m_lstServerConnections)
+            {
+                m_lstServerConnections.Remove((ServerConnection)sender);
+            }
         }
 
         void connection_OnEvent(string function, string[] parameters)

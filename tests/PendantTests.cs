@@ -121,6 +121,9 @@ namespace TpuAutomation.Tests
             {
                 Thread.Sleep(300);
                 NetworkStream stream = raw.GetStream();
+                // A binary frame whose data starts with two zeros.
+                byte[] binary = { 0xAE, 0xFD, 1, 0, 0, 0, 7, 0, (byte)'X', 0, 0xFF, 0, 0, 0, 0xFF, 0, 0 };
+                stream.Write(binary, 0, binary.Length);
                 byte[] junk = { 0x01, 0x42, 0xFD, 0x00 };
                 stream.Write(junk, 0, junk.Length);
                 byte[] header = { 0xAE, 0xFD, 0, 0, 0, 0, (byte)data.Length, 0 };
@@ -131,6 +134,17 @@ namespace TpuAutomation.Tests
                 stream.Write(new byte[] { 0, 0 }, 0, 2);
 
                 Assert.Equal(enumKeys.F3, Next(received));
+
+                // The frame's length covers the message alone: "OnKeyDown", STOP, SEPARATOR, "F3", STOP, SEPARATOR.
+                byte[] frame = new System.IO.BinaryReader(stream).ReadBytes(8);
+                Assert.Equal(15, frame[5] << 8 | frame[6]);
+
+                // The server closes a connection that its peer has closed.
+                raw.Client.Shutdown(SocketShutdown.Send);
+                raw.ReceiveTimeout = 5000;
+                while (0 < stream.Read(frame, 0, frame.Length))
+                {
+                }
             }
         }
     }
