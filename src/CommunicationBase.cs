@@ -176,7 +176,8 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation.Internal
             {
                 lock (m_Queue)
                 {
-                    // A message waits for its handler, which is attached after the receive loop starts.
+                    // A message waits for its handler, which is attached after the receive loop starts;
+                    // till then -1 keeps the loop going, even once disconnected.
                     intQueued = (null != OnEvent || null != OnEventRaw) ? m_Queue.Count : -1;
                     if (m_Queue.Count >= 8 && intQueued != -1)
                     {
