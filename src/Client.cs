@@ -87,10 +87,10 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation
 
                 try
                 {
-                    Socket list = m_Socket.EndAccept(ar);
-                    if (list != null)
+                    Socket socket = m_Socket.EndAccept(ar);
+                    if (socket != null)
                     {
-                        ServerConnection connection = new ServerConnection(list);
+                        ServerConnection connection = new ServerConnection(socket);
                         lock (m_lstConnections)
                         {
                             m_lstConnections.Add(connection);
