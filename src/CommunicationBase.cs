@@ -30,8 +30,6 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation.Internal
         internal const byte TYPE_TEXT = 0;
         internal const byte TYPE_BYTES = 1;
 
-        const int _BufferSize = 1500;
-
         protected Socket m_Socket;
         internal event EventHandler OnEvent;
         internal event EventHandlerRaw OnEventRaw;
