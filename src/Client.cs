@@ -60,7 +60,7 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation
     internal class Server
     {
         internal event NewServerConnectionHandler NewServerConnection;
-        private System.Net.Sockets.Socket m_Socket;
+        private Socket m_Socket;
         private List<CommunicationBase> m_lstConnections;
 
         public Server()
@@ -79,7 +79,7 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation
             Log.Msg(Log.Severity.TRACE, this.GetType().ToString() + "::Server() <");
         }
 
-        private void NewConnection(System.IAsyncResult ar)
+        private void NewConnection(IAsyncResult ar)
         {
             try
             {
@@ -112,7 +112,7 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation
             }
             catch (Exception err)
             {
-                DRAVEVIO.Robotics.Paint.Logging.Log.Exception(err);
+                Log.Exception(err);
             }
         }
 
@@ -140,7 +140,7 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation
                     }
                     catch (Exception e)
                     {
-                        DRAVEVIO.Robotics.Paint.Logging.Log.Exception(e);
+                        Log.Exception(e);
                     }
                 }
             }
@@ -158,7 +158,7 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation
                     }
                     catch (Exception e)
                     {
-                        DRAVEVIO.Robotics.Paint.Logging.Log.Exception(e);
+                        Log.Exception(e);
                     }
                 }
             }

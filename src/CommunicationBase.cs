@@ -107,7 +107,7 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation.Internal
             }
             catch (Exception e)
             {
-                DRAVEVIO.Robotics.Paint.Logging.Log.Exception(e);
+                Log.Exception(e);
 
                 m_bDisconnected = true;
                 m_Socket.Close();
@@ -277,7 +277,7 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation.Internal
         {
             byte[] bData;
 
-            System.IO.MemoryStream m = new System.IO.MemoryStream();
+            MemoryStream m = new MemoryStream();
 
             bData = Encoding.UTF8.GetBytes(function);
             m.Write(bData, 0, bData.Length);
@@ -317,7 +317,7 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation.Internal
         {
             byte[] bData;
 
-            System.IO.MemoryStream m = new System.IO.MemoryStream();
+            MemoryStream m = new MemoryStream();
 
             bData = Encoding.UTF8.GetBytes(function);
             m.Write(bData, 0, bData.Length);

@@ -41,7 +41,7 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation
             }
             catch (Exception error)
             {
-                DRAVEVIO.Robotics.Paint.Logging.Log.Exception(error);
+                Log.Exception(error);
             }
         }
 
@@ -108,7 +108,7 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation
             }
             catch (Exception error)
             {
-                DRAVEVIO.Robotics.Paint.Logging.Log.Exception(error);
+                Log.Exception(error);
             }
         }
 

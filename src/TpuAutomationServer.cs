@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using DRAVEVIO.Robotics.Paint.TPU;
+using DRAVEVIO.Robotics.Paint.Logging;
 using System.Drawing;
 using System.Drawing.Imaging;
 
@@ -18,7 +19,7 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation
 
         void ITpuPlugIn.Initialize(ITpuApplication iTpuApplication)
         {
-            DRAVEVIO.Robotics.Paint.Logging.Log.Msg(DRAVEVIO.Robotics.Paint.Logging.Log.Severity.TRACE, this.GetType().ToString() + "::ITpuPlugIn.Initialize(...) >");
+            Log.Msg(Log.Severity.TRACE, this.GetType().ToString() + "::ITpuPlugIn.Initialize(...) >");
             m_iTpuApplication = iTpuApplication;
             m_iTpuAutomation = iTpuApplication as ITpuAutomation;
 
@@ -34,7 +35,7 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation
             m_iTpuAutomation.OnPopupActivated+= new Handler<TpuPopupBase>(m_iTpuAutomation_OnPopupActivated);
             m_iTpuAutomation.OnScreenDump += new Handler<Bitmap>(m_iTpuAutomation_OnScreenDump);
 
-            DRAVEVIO.Robotics.Paint.Logging.Log.Msg(DRAVEVIO.Robotics.Paint.Logging.Log.Severity.TRACE, this.GetType().ToString() + "::ITpuPlugIn.Initialize(...) <");
+            Log.Msg(Log.Severity.TRACE, this.GetType().ToString() + "::ITpuPlugIn.Initialize(...) <");
         }
 
         void m_iTpuAutomation_OnScreenDump(Bitmap sender)
@@ -58,7 +59,7 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation
 
         void m_iTpuAutomation_OnScreenDumpXml(string sender)
         {
-            DRAVEVIO.Robotics.Paint.Logging.Log.Msg(DRAVEVIO.Robotics.Paint.Logging.Log.Severity.TRACE, this.GetType().ToString() + "::m_iTpuAutomation_OnScreenDumpXml()");
+            Log.Msg(Log.Severity.TRACE, this.GetType().ToString() + "::m_iTpuAutomation_OnScreenDumpXml()");
             m_Server.Call("OnTpuScreenDumpXml", new object[] { sender }); 
         }
 
@@ -83,7 +84,7 @@ namespace DRAVEVIO.Robotics.Paint.TPU.Automation
 
         void m_Server_NewServerConnection(ServerConnection connection)
         {
-            DRAVEVIO.Robotics.Paint.Logging.Log.Msg(DRAVEVIO.Robotics.Paint.Logging.Log.Severity.TRACE, this.GetType().ToString() + "::m_Server_NewServerConnection(...)");
+            Log.Msg(Log.Severity.TRACE, this.GetType().ToString() + "::m_Server_NewServerConnection(...)");
 
             lock (m_lstServerConnections)
             {
